@@ -1044,7 +1044,7 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup
 
             if (!string.IsNullOrEmpty(invalidId))
             {
-                errorMsg.Add(Resources.BadRefModelFile + "\n\r" + invalidId + "\n\r" + Resources.ContactAffy);
+                errorMsg.Add(Resources.BadRefModelFile + "\n\r" + invalidId + "\n\r" + Resources.ContactDalrizo);
             }
         }
 

@@ -7,10 +7,6 @@ using Microsoft.Practices.Prism.Events;
 using Zensaro.WorkflowFramework;
 using Zensaro.AnalysisApplication.Infrastructure;
 using Zensaro.AnalysisApplication.AnalysisSetup.ViewModels;
-using Zensaro.AnalysisApplication.Business;
-using Zensaro.AnalysisApplication.AnalysisSetup.Business;
-using Zensaro.AnalysisApplication.ApplicationLog.ViewModels;
-using Zensaro.AnalysisApplication.ApplicationLog.VirtualViews;
 
 namespace Zensaro.AnalysisApplication.AnalysisSetup
 {

@@ -12,13 +12,12 @@ using System.Collections.ObjectModel;
 using System.Windows.Controls;
 using Zensaro.Common.Data.Configurations;
 using Zensaro.WorkflowFramework;
-using Zensaro.Annotation;
 using Utilities;
 using Zensaro.Core.Common;
 using System.IO;
 using Zensaro.AnalysisApplication.AnalysisSetupWorkflowInfo;
 
-namespace Zensaro.AnalysisApplication.AnalysisSetup
+namespace Zensaro.AnalysisApplication.AnalysisSetup.ViewModels
 {
     /// <summary>
     /// Drives the analysis setup screen. The array type picks the list of analysis types, the

@@ -117,6 +117,25 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Workflow {0} is no longer supported by this version of the software and has been removed..
+        /// </summary>
+        internal static string NonSupportedWorkflowDeleted {
+            get {
+                return ResourceManager.GetString("NonSupportedWorkflowDeleted", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The following workflows are no longer supported by this version of the software and have been removed:
+        ///{0}.
+        /// </summary>
+        internal static string NotSupportedWorkflowDeletedUserMsg {
+            get {
+                return ResourceManager.GetString("NotSupportedWorkflowDeletedUserMsg", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Selected paired samples for analysis..
         /// </summary>
         internal static string PairedGuidParam {
