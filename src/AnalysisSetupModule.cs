@@ -55,6 +55,7 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup
             // ContainerControlledLifetimeManager makes every resolve of IAnalysisData return the
             // same AnalysisData instance for this container.
             _container.RegisterType<IAnalysisData, AnalysisData>(new ContainerControlledLifetimeManager());
+            _container.RegisterType<IUserSettingsUtils, UserSettingsUtils>(new ContainerControlledLifetimeManager());
         }
 
         /// <summary>

@@ -456,7 +456,7 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup.ViewModels
             string workflowScript = userSettingUtils.GetLatestWorkflowForArray(_container, CurrentArrayType.Value, out userSetting);
             if (string.IsNullOrEmpty(workflowScript))
             {
-                workflowScript = Path.Combine(_transmiss.LibraryPath, AnalysisTypeCollection.Where(p => p.ArrayType.Equals(CurrentArrayType)).FirstOrDefault().DbName);
+                workflowScript = Path.Combine(_transmiss.LibraryPath, AnalysisTypeCollection.Where(p => p.ArrayType.Equals(CurrentArrayType.Value)).FirstOrDefault().DbName);
             }
             return workflowScript;
         }
