@@ -1154,11 +1154,11 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup
                 db2Exist = false;
 
                 KeyValuePair<string, string> dups = workflowScripts[db];
-                if (savedUserSettings.Contains(dups.Key))
+                if (savedUserSettings.Contains(Path.GetFileName(dups.Key)))
                 {
                     db1Exist = true;
                 }
-                if (savedUserSettings.Contains(dups.Value))
+                if (savedUserSettings.Contains(Path.GetFileName(dups.Value)))
                 {
                     db2Exist = true;
                 }
