@@ -63,16 +63,14 @@ namespace AnalysisSetup.Tests
         private static string RefModel(TestShell shell, string file, string type, string version, params string[] parameters)
         {
             new XElement("RefModel", new XAttribute("Type", type), new XAttribute("ArrayType", "ArrayA"), new XAttribute("NetAffxVersion", version),
-                Enumerable.Range(0, parameters.Length / 2).Select(i => new XElement("Parameter",
-                    new XElement("Name", parameters[2 * i]), new XElement("Value", parameters[2 * i + 1])))).Save(shell.Lib(file));
+                TestShell.Pairs(parameters, (name, value) => new XElement("Parameter", new XElement("Name", name), new XElement("Value", value)))).Save(shell.Lib(file));
             return shell.Lib(file);
         }
 
         private static string Annotation(TestShell shell, string file, params string[] keyValues)
         {
             new XElement("AnnotationDatabase", new XElement("Information",
-                Enumerable.Range(0, keyValues.Length / 2).Select(i => new XElement("Row",
-                    new XAttribute("key", keyValues[2 * i]), new XAttribute("value", keyValues[2 * i + 1]))))).Save(shell.Lib(file));
+                TestShell.Pairs(keyValues, (key, value) => new XElement("Row", new XAttribute("key", key), new XAttribute("value", value))))).Save(shell.Lib(file));
             return shell.Lib(file);
         }
     }

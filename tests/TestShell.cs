@@ -109,8 +109,15 @@ namespace AnalysisSetup.Tests
         public static void Config(string path, params string[] keyValues)
         {
             new XDocument(new XElement("configuration", new XElement("appSettings",
-                Enumerable.Range(0, keyValues.Length / 2).Select(i =>
-                    new XElement("add", new XAttribute("key", keyValues[2 * i]), new XAttribute("value", keyValues[2 * i + 1])))))).Save(path);
+                Pairs(keyValues, (key, value) => new XElement("add", new XAttribute("key", key), new XAttribute("value", value)))))).Save(path);
+        }
+
+        /// <summary>
+        /// One element for each pair of the list: name, value, name, value...
+        /// </summary>
+        public static IEnumerable<XElement> Pairs(string[] pairs, Func<string, string, XElement> element)
+        {
+            return Enumerable.Range(0, pairs.Length / 2).Select(i => element(pairs[2 * i], pairs[2 * i + 1]));
         }
 
         /// <summary>
