@@ -9,6 +9,7 @@ using Microsoft.Practices.Prism.Regions;
 using Microsoft.Practices.Unity;
 using Utilities;
 using Zensaro.AnalysisApplication.AnalysisSetup;
+using Zensaro.AnalysisApplication.AnalysisSetupWorkflowInfo;
 using Zensaro.AnalysisApplication.Infrastructure;
 using Zensaro.Common.Data.Configurations;
 using Zensaro.Core.Common;
@@ -35,7 +36,8 @@ namespace Shell
             Region mainRegion = new Region();
             regionManager.Regions.Add("MainRegion", mainRegion);
             container.RegisterInstance<IRegionManager>(regionManager);
-            container.RegisterInstance<IEventAggregator>(new EventAggregator());
+            EventAggregator eventAggregator = new EventAggregator();
+            container.RegisterInstance<IEventAggregator>(eventAggregator);
             container.RegisterInstance<IModuleManager>(new ModuleManager());
             container.RegisterInstance<IIxmelorTransmiss>(transmiss);
             container.RegisterInstance<IMessageBoxService>(new MessageBoxService());
@@ -49,6 +51,13 @@ namespace Shell
                 container.RegisterType<IViewModel, StandInPanel>(analysisType);
                 DIContainer.Register<IWorkflowCreationManager>(analysisType, new StandInCreationManager());
             }
+
+            // The shell runs the submitted workflow; this one shows the name and answers as the shell does.
+            eventAggregator.GetEvent<SubmitEvent>().Subscribe(workflowName =>
+            {
+                MessageBox.Show("Submitted: " + workflowName, "Analysis setup");
+                eventAggregator.GetEvent<SubmitCallBackEvent>().Publish(new TransferEventArgs());
+            }, ThreadOption.UIThread, true);
 
             AnalysisSetupModule module = new AnalysisSetupModule(container);
             module.Initialize();
@@ -106,11 +115,45 @@ namespace Shell
     }
 
     /// <summary>
-    /// Stand-in for an analysis's own panel, which lives in another module.
+    /// Stand-in for an analysis's own panel, which lives in another module. It has no parameters,
+    /// so it reports itself complete once built, and plays the panel's part when the analysis
+    /// type changes, while it is live.
     /// </summary>
     public class StandInPanel : ViewModelBase, IViewModel
     {
         private readonly TextBlock _view = new TextBlock { Text = "The analysis's own panel goes here.", Margin = new Thickness(8) };
+        private readonly IEventAggregator _eventAggregator;
+        private readonly PairParameter _pair = new PairParameter();
+        private bool _disposed;
+
+        public StandInPanel(IEventAggregator eventAggregator)
+        {
+            _eventAggregator = eventAggregator;
+            _eventAggregator.GetEvent<KeepPairListEvent>().Subscribe(KeepPairListEventHandler, ThreadOption.UIThread, true);
+            _eventAggregator.GetEvent<ControlStatusEvent>().Publish(new TransferEventArgs { SendContent = true, Message = string.Empty });
+        }
+
+        private void KeepPairListEventHandler(TransferEventArgs args)
+        {
+            // The event has no unsubscribe: a disposed panel stays subscribed and must not answer.
+            if (_disposed)
+            {
+                return;
+            }
+            if (args.TransType == TransferType.DeleteParameterPair)
+            {
+                _eventAggregator.GetEvent<KeepPairListEvent>().Publish(new TransferEventArgs { TransType = TransferType.MatchPairResult, SendContent = _pair });
+            }
+            else if (args.TransType == TransferType.MatchPair)
+            {
+                _eventAggregator.GetEvent<KeepPairListEvent>().Publish(new TransferEventArgs { TransType = TransferType.AnalysisDescription });
+            }
+        }
+
+        public override void Dispose()
+        {
+            _disposed = true;
+        }
 
         public bool IsBusy
         {
