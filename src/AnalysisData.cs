@@ -163,11 +163,11 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup
                     schemaTooOld.Add(new KeyValuePair<string, string>(workflowScript, dbInfo.DisplayName));
                     return false;
 
-                // A schema that is too new is still accepted for loading, but the script is
-                // recorded, and InitializeDataContent later archives it and reports it.
+                // A schema that is too new is recorded, and InitializeDataContent later archives
+                // it and reports it.
                 case UtilitiesHelper.VersionStatus.TooNew:
                     schemaTooNew.Add(new KeyValuePair<string, string>(workflowScript, dbInfo.DisplayName));
-                    return true;
+                    return false;
 
                 default:
                     badDbInfoError.Add(new KeyValuePair<string, string>(workflowScript, dbInfo.DisplayName));
@@ -224,10 +224,12 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup
                 // A second script with the same array type and display name removes the first
                 // entry and is not added itself. Both files go to duplicates and are archived
                 // later. A third copy with the same name would no longer find a match and would be
-                // added. A repeated display name across two pairs makes Dictionary.Add throw.
+                // added. A pair whose display name is already listed under another array type is
+                // listed with its array type.
                 if ((item.ArrayType == dbInfo.ArrayType) && (item.DisplayName == dbInfo.DisplayName))
                 {
-                    duplicates.Add(dbInfo.DisplayName, new KeyValuePair<string, string>(item.DbName, workflowdb));
+                    string name = duplicates.ContainsKey(dbInfo.DisplayName) ? dbInfo.DisplayName + " (" + dbInfo.ArrayType + ")" : dbInfo.DisplayName;
+                    duplicates.Add(name, new KeyValuePair<string, string>(item.DbName, workflowdb));
                     _analysisTypeList.RemoveAt(i);
                     return;
                 }
@@ -236,8 +238,7 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup
             int order = 0;
             foreach (var t in defaults)
             {
-                // The key match here ignores case, but AddDefaultSettings compares to "Order"
-                // exactly, so the two can disagree on key casing.
+                // The key match ignores case, here and in AddDefaultSettings.
                 if (t.Key.ToLower() == "order")
                 {
                     int.TryParse(t.Value, out order);
@@ -768,7 +769,7 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup
                         settingsValues.Add(new KeyValuePair<string, string>("WorkflowDbName", Path.GetFileName(workflowName)));
                         foreach (var d in defaults)
                         {
-                            if (d.Key == "Order")
+                            if (d.Key.ToLower() == "order")
                             {
                                 int.TryParse(d.Value, out order);
                             }
@@ -787,8 +788,8 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup
                         // DateTime.MinValue, so lower orders look more recent. For example, order
                         // 10 gives 230 minutes, which is 3 h 50 min, and order 0 gives 4 h. The
                         // year stays 1, which is why CheckUserSettings treats any year up to 2008
-                        // as a generated default.
-                        int minutes = 240 - order;
+                        // as a generated default. An order above 240 gives no minutes, as 240 does.
+                        int minutes = Math.Max(0, 240 - order);
                         int hours = minutes / 60;
                         minutes = minutes % 60;
                         TimeSpan ts = new TimeSpan(hours, minutes, 0);
@@ -1225,37 +1226,41 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup
             {
                 string filenameofdb = Path.GetFileName(f);
                 var annotatorProcessor = new AnnotationProcessor(f);
-                var table = annotatorProcessor.ReadTable<Information>();
-                
-                var query = table.Select(b => b);
-
-                var value = query.ToList();
-                // The array type tag fills Category and the build tag fills NAVersion. A database
-                // lacking either tag is left out, while the HG version may be null.
-                var naVersion = value.Where(a => a.key == AffxResource.NetAffxArrayTypeTag).FirstOrDefault();
-                var buildVersion = value.Where(v => (v.key == AffxResource.NetAffxBuildTag)).FirstOrDefault();
-                var hgVersion = value.Where(h => (h.key == AffxResource.NetAffxHGVersion)).FirstOrDefault();
-
-                if ((naVersion != null) && buildVersion != null)
+                try
                 {
-                    AnnotationDatabase database = new AnnotationDatabase
-                    {
-                        Category = naVersion.value,
-                        Name = filenameofdb,
-                        Value = f,
-                        NAVersion = buildVersion.value,
-                        HGVersion = hgVersion != null ? hgVersion.value : null,
-                    };
+                    var table = annotatorProcessor.ReadTable<Information>();
+                    
+                    var query = table.Select(b => b);
 
-                    if (!_annotationDatabase.Contains(database))
+                    var value = query.ToList();
+                    // The array type tag fills Category and the build tag fills NAVersion. A database
+                    // lacking either tag is left out, while the HG version may be null.
+                    var naVersion = value.Where(a => a.key == AffxResource.NetAffxArrayTypeTag).FirstOrDefault();
+                    var buildVersion = value.Where(v => (v.key == AffxResource.NetAffxBuildTag)).FirstOrDefault();
+                    var hgVersion = value.Where(h => (h.key == AffxResource.NetAffxHGVersion)).FirstOrDefault();
+
+                    if ((naVersion != null) && buildVersion != null)
                     {
-                        _annotationDatabase.Add(database);
+                        AnnotationDatabase database = new AnnotationDatabase
+                        {
+                            Category = naVersion.value,
+                            Name = filenameofdb,
+                            Value = f,
+                            NAVersion = buildVersion.value,
+                            HGVersion = hgVersion != null ? hgVersion.value : null,
+                        };
+
+                        if (!_annotationDatabase.Contains(database))
+                        {
+                            _annotationDatabase.Add(database);
+                        }
                     }
                 }
-
-                // Dispose is not in a finally block, so a read failure leaks the processor and is
-                // not caught in this method.
-                annotatorProcessor.Dispose();
+                finally
+                {
+                    // A read failure is not caught in this method, but the processor is still disposed.
+                    annotatorProcessor.Dispose();
+                }
             }
         }
         #endregion

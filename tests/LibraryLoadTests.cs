@@ -58,7 +58,7 @@ namespace AnalysisSetup.Tests
 
             shell.Load();
 
-            Assert.Equal(new[] { "Copy Number", "Newer" }, shell.Data.AnalysisDataCollection("ArrayA").Select(a => a.DisplayName));
+            Assert.Equal(new[] { "Copy Number" }, shell.Data.AnalysisDataCollection("ArrayA").Select(a => a.DisplayName));
             foreach (string file in new[] { "noname.wfs", "badversion.wfs", "clinical.wfs", "nope.wfs", "new.wfs" })
             {
                 Assert.True(shell.Archived(file), file);
@@ -78,16 +78,19 @@ namespace AnalysisSetup.Tests
             shell.Script("cn.wfs", "ArrayA", "CN", "Copy Number");
             string saved = shell.Script("d1.wfs", "ArrayA", "EXP", "Expression");
             string other = shell.Script("d2.wfs", "ArrayA", "EXP", "Expression");
+            string otherArray = shell.Script("b1.wfs", "ArrayB", "EXP", "Expression");
+            shell.Script("b2.wfs", "ArrayB", "EXP", "Expression");
             shell.Settings("ArrayA|EXP|d1.wfs|2020");
 
             shell.Load();
 
             Assert.Equal(new[] { "Copy Number" }, shell.Data.AnalysisDataCollection("ArrayA").Select(a => a.DisplayName));
-            Assert.True(shell.Archived("d1.wfs") && shell.Archived("d2.wfs"));
+            Assert.True(shell.Archived("d1.wfs") && shell.Archived("d2.wfs") && shell.Archived("b1.wfs") && shell.Archived("b2.wfs"));
             string message = shell.Message(AffxResource.DuplicateWorkflowScripts);
             Assert.Contains("Expression(", message);
             Assert.Contains(saved + "*", message);
             Assert.Contains(other, message);
+            Assert.Contains(otherArray, message);
             Assert.DoesNotContain(other + "*", message);
             Assert.EndsWith(AffxResource.UserSettingNotification, message);
         }
