@@ -94,7 +94,7 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup.ViewModels
                     // entry's DbName and Name are blanked.
                     _logger.Write(ex.Message, Category.Exception, Severity.Error);
                     IMessageBoxService messagebox = _container.Resolve<IMessageBoxService>().New();
-                    messagebox.ShowError(string.Format(Properties.Resources.SelectionNotSupported, CurrentAnalysisType.DisplayName, CurrentAnalysisType.ArrayType));
+                    messagebox.ShowError(string.Format(Properties.Resources.SelectionNotSupported, CurrentAnalysisType?.DisplayName, CurrentAnalysisType?.ArrayType));
                     if (CurrentAnalysisType != null) { CurrentAnalysisType.DbName = string.Empty; CurrentAnalysisType.Name = string.Empty; }
                 }
 
@@ -324,13 +324,15 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup.ViewModels
         private void LibraryPathChangedEventHandler(string libraryPath)
         {
             // Both services are resolved again so that the reload reads the new library path.
-            // Errors from this reload are not passed on.
+            // Errors from this reload are handed on as at startup.
             _transmiss = _container.Resolve<IIxmelorTransmiss>();
             _analysisData = _container.Resolve<IAnalysisData>();
             bool isAppClose = false;
             IList<string> errorMessageList = new List<string>();            
             _analysisData.InitializeDataContent(_transmiss.UserSettingsFilePath, _transmiss.SystemConfigurationFullName,
                 _transmiss.AWConfigurationFullName, _transmiss.LibraryPath, ref isAppClose, ref errorMessageList);
+            _transmiss.IsAppClose = isAppClose;
+            _transmiss.ErrorMessageList = errorMessageList;
             ArrayTypeCollection = _analysisData.ArrayTypeCollection();
             OnPropertyChanged("ArrayTypeCollection");
             string defaultArrayType = _analysisData.DefaultArrayType;
