@@ -1225,8 +1225,7 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup
             foreach (string f in filesFound)
             {
                 string filenameofdb = Path.GetFileName(f);
-                var annotatorProcessor = new AnnotationProcessor(f);
-                try
+                using (var annotatorProcessor = new AnnotationProcessor(f))
                 {
                     var table = annotatorProcessor.ReadTable<Information>();
                     
@@ -1255,11 +1254,6 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup
                             _annotationDatabase.Add(database);
                         }
                     }
-                }
-                finally
-                {
-                    // A read failure is not caught in this method, but the processor is still disposed.
-                    annotatorProcessor.Dispose();
                 }
             }
         }
