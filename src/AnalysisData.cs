@@ -475,17 +475,13 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup
                 if (duplicatesExist.Count > 0)
                 {
                     List<KeyValuePair<string, string>> pairs = new List<KeyValuePair<string, string>>();
-                    KeyValuePair<string, string> dupVal = new KeyValuePair<string, string>();
-
                     // Both files of each duplicate pair are archived, each listed under the shared
                     // display name.
                     foreach (string name in duplicatesExist.Keys)
                     {
-                        dupVal = duplicatesExist[name];
-                        KeyValuePair<string, string> v1 = new KeyValuePair<string, string>(dupVal.Key, name);
-                        pairs.Add(v1);
-                        KeyValuePair<string, string> v2 = new KeyValuePair<string, string>(dupVal.Value, name);
-                        pairs.Add(v2);
+                        KeyValuePair<string, string> dupVal = duplicatesExist[name];
+                        pairs.Add(new KeyValuePair<string, string>(dupVal.Key, name));
+                        pairs.Add(new KeyValuePair<string, string>(dupVal.Value, name));
                     }
 
                     archivepath = ArchiveWorkflowFiles(pairs, libraryPath, ref archiveLocation);
@@ -731,7 +727,6 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup
 
                 using (IUserSettingIO userSettingIo = new UserSettingSupportXML())
                 {
-                    savedSettings = null;
                     userSettingIo.ConfigurationFile = userSettingsFilePath;
                     savedSettings = userSettingIo.GetUserSettingData();
                     // A null settings list means no file is readable yet. The default is then
@@ -746,8 +741,7 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup
                     }
                 }
 
-                List<KeyValuePair<string, string>> defaults = new List<KeyValuePair<string, string>>();
-                defaults = dataAccess.GetWorkflowDefaults(workflowName);
+                List<KeyValuePair<string, string>> defaults = dataAccess.GetWorkflowDefaults(workflowName);
 
                 // A script whose only default is its order has no settings worth saving, so no
                 // default user setting is created for it.
@@ -1191,7 +1185,7 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup
 
             foreach (var e in refModelByArrayAndVersion)
             {
-                refModelFileCollection.Add((RefModelFile)e);
+                refModelFileCollection.Add(e);
             }
 
             return refModelFileCollection;
@@ -1206,7 +1200,7 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup
 
             foreach (var e in refModelByArrayAndVersionAndCategory)
             {
-                refModelFileCollection.Add((RefModelFile)e);
+                refModelFileCollection.Add(e);
             }
 
             return refModelFileCollection;
@@ -1227,11 +1221,7 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup
                 string filenameofdb = Path.GetFileName(f);
                 using (var annotatorProcessor = new AnnotationProcessor(f))
                 {
-                    var table = annotatorProcessor.ReadTable<Information>();
-                    
-                    var query = table.Select(b => b);
-
-                    var value = query.ToList();
+                    var value = annotatorProcessor.ReadTable<Information>().ToList();
                     // The array type tag fills Category and the build tag fills NAVersion. A database
                     // lacking either tag is left out, while the HG version may be null.
                     var naVersion = value.Where(a => a.key == AffxResource.NetAffxArrayTypeTag).FirstOrDefault();
