@@ -515,9 +515,9 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup
             }
             catch (Exception ex)
             {
-                string message1 = string.Format(AffxResource.LogFormat, MethodBase.GetCurrentMethod().Name,
+                string message = string.Format(AffxResource.LogFormat, MethodBase.GetCurrentMethod().Name,
                     ex.Message, ex.Source, ex.StackTrace);
-                m_Logger.Write(message1, Zensaro.Core.Common.Category.GeneralPurpose, Zensaro.Core.Common.Severity.FatalError);
+                m_Logger.Write(message, Zensaro.Core.Common.Category.GeneralPurpose, Zensaro.Core.Common.Severity.FatalError);
                 IsAppClose = true;
                 errorMessageList.Clear();
                 errorMessageList.Add(AffxResource.ExceptionInitializingData + AffxResource.SoftwareCantRun);
@@ -1224,15 +1224,15 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup
                     var value = annotatorProcessor.ReadTable<Information>().ToList();
                     // The array type tag fills Category and the build tag fills NAVersion. A database
                     // lacking either tag is left out, while the HG version may be null.
-                    var naVersion = value.Where(a => a.key == AffxResource.NetAffxArrayTypeTag).FirstOrDefault();
+                    var arrayType = value.Where(a => a.key == AffxResource.NetAffxArrayTypeTag).FirstOrDefault();
                     var buildVersion = value.Where(v => (v.key == AffxResource.NetAffxBuildTag)).FirstOrDefault();
                     var hgVersion = value.Where(h => (h.key == AffxResource.NetAffxHGVersion)).FirstOrDefault();
 
-                    if ((naVersion != null) && buildVersion != null)
+                    if ((arrayType != null) && buildVersion != null)
                     {
                         AnnotationDatabase database = new AnnotationDatabase
                         {
-                            Category = naVersion.value,
+                            Category = arrayType.value,
                             Name = filenameofdb,
                             Value = f,
                             NAVersion = buildVersion.value,

@@ -271,7 +271,7 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup.ViewModels
             // default analysis type is shown instead.
             if (this.CurrentArrayType == null || string.IsNullOrEmpty(analysisType))
             {
-                string analysisViewType = this.GetDefaultWorkflowNameAnalysisapp(_transmiss.SystemConfigurationFullName, IxmelorResource.ConfigureDefaultAnalysisType);
+                string analysisViewType = this.GetConfigurationValue(_transmiss.SystemConfigurationFullName, IxmelorResource.ConfigureDefaultAnalysisType);
                 this.UpdateAnalysisView(analysisViewType);
             }
         }
@@ -343,7 +343,7 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup.ViewModels
             string analysisType = _analysisData.DefaultAnalysisType;
             if (this.CurrentArrayType == null || string.IsNullOrEmpty(analysisType))
             {
-                string analysisViewType = this.GetDefaultWorkflowNameAnalysisapp(_transmiss.SystemConfigurationFullName, IxmelorResource.ConfigureDefaultAnalysisType);
+                string analysisViewType = this.GetConfigurationValue(_transmiss.SystemConfigurationFullName, IxmelorResource.ConfigureDefaultAnalysisType);
                 this.UpdateAnalysisView(analysisViewType);
             }
         }
@@ -355,18 +355,18 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup.ViewModels
             IIxmelorTransmiss sourceTransmiss = _container.Resolve<IIxmelorTransmiss>();
             // The system configuration key takes priority. The analysis-app configuration is used
             // only when it gives null or empty.
-            string defaultWorkflowName = GetDefaultWorkflowNameAnalysisapp(sourceTransmiss.SystemConfigurationFullName, IxmelorResource.ConfigWorkflowNameChassystem);
+            string defaultWorkflowName = GetConfigurationValue(sourceTransmiss.SystemConfigurationFullName, IxmelorResource.ConfigWorkflowNameChassystem);
             if (string.IsNullOrEmpty(defaultWorkflowName))
             {
-                defaultWorkflowName = GetDefaultWorkflowNameAnalysisapp(sourceTransmiss.AWConfigurationFullName, IxmelorResource.ConfigWorkflowNameAnalysisapp);
+                defaultWorkflowName = GetConfigurationValue(sourceTransmiss.AWConfigurationFullName, IxmelorResource.ConfigWorkflowNameAnalysisapp);
             }
             return defaultWorkflowName;
         }
 
-        private string GetDefaultWorkflowNameAnalysisapp(string analysisappPath, string keyValue)
+        private string GetConfigurationValue(string configurationPath, string key)
         {
-            IConfigurationAccess configAccess = ConfigurationAccess.GetConfigurationInstance(analysisappPath, false);
-            return configAccess.GetValue(keyValue);            
+            IConfigurationAccess configAccess = ConfigurationAccess.GetConfigurationInstance(configurationPath, false);
+            return configAccess.GetValue(key);            
         }
 
         /// <summary>
@@ -443,7 +443,7 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup.ViewModels
                 // CurrentAnalysisType stays null, so Submit stays disabled for normal modules.
                 if (this.CurrentAnalysisType == null)
                 {
-                    string analysisViewType = this.GetDefaultWorkflowNameAnalysisapp(_transmiss.SystemConfigurationFullName, IxmelorResource.ConfigureDefaultAnalysisType);
+                    string analysisViewType = this.GetConfigurationValue(_transmiss.SystemConfigurationFullName, IxmelorResource.ConfigureDefaultAnalysisType);
                     this.UpdateAnalysisView(analysisViewType);
                 }
             }
