@@ -54,7 +54,7 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup.ViewModels
                 _currentArrayType = value;
                 OnPropertyChanged("CurrentArrayType",
                     "AnalysisTypeEnabled", "CancelEnabled");
-                // Now que lay analyses dependant de ArrayType
+                // Updates the analyses that depend on ArrayType
                 OnArrayTypeChanged();
             }
         }
@@ -83,7 +83,7 @@ namespace Zensaro.AnalysisApplication.AnalysisSetup.ViewModels
                     else
                     {
                         _currentAnalysisType = value;
-                        // Now que lay analyses dependant de ArrayType/AnalysisType
+                        // Updates the analysis view that depends on ArrayType/AnalysisType
                         UpdateAnalysisView();
                     }                  
 
